@@ -21,6 +21,47 @@ internal sealed class CanonicalRuntime : IDisposable
     /// </summary>
     private static int Export(nint library, string name) => Marshal.GetDelegateForFunctionPointer<IntegerExport>(
         NativeLibrary.GetExport(library, name))();
+    /// <summary>
+    /// Opens model.int8.onnx through the hash-pinned canonical graph: ONNX Runtime's optimizer
+    /// output is normalised and rewritten to the FreeVoice ops, which the kernel library beside the
+    /// app serves. Any failure releases what was acquired and leaves as CanonicalRuntimeUnavailable.
+    /// </summary>
+    internal static CanonicalRuntime Create(string modelDirectory, Action<InferenceSession> validate)
+    {
+        var runtime = new CanonicalRuntime();
+        string step = "model hash", optimized = Path.Combine(Path.GetTempPath(), $"freevoice-optimized-{Guid.NewGuid():N}.onnx");
+        try
+        {
+            string model = Path.Combine(modelDirectory, "model.int8.onnx");
+            string modelHash = CanonicalSenseVoiceModel.Digest(model), tokensHash = CanonicalSenseVoiceModel.Digest(Path.Combine(modelDirectory, "tokens.txt"));
+            if (modelHash != CanonicalSenseVoiceModel.SourceHash || tokensHash != CanonicalSenseVoiceModel.TokensHash) throw new InvalidDataException("SenseVoice model or tokens hash mismatch");
+            step = "optimizer";
+            using (var optimizer = new SessionOptions { GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_EXTENDED, OptimizedModelFilePath = optimized, LogSeverityLevel = OrtLoggingLevel.ORT_LOGGING_LEVEL_ERROR })
+            using (new InferenceSession(model, optimizer)) { }
+            byte[] envelope = File.ReadAllBytes(optimized);
+            step = "normalisation";
+            byte[] normalized = CanonicalSenseVoiceModel.NormalizeOptimizerEnvelope(envelope);
+            byte[] canonical = CanonicalSenseVoiceModel.Rewrite(normalized);
+            step = "kernel library";
+            string library = Path.Combine(AppContext.BaseDirectory, LibraryFile);
+            runtime.pin = NativeLibrary.Load(library);
+            runtime.options = new SessionOptions { IntraOpNumThreads = 4, InterOpNumThreads = 4, LogSeverityLevel = OrtLoggingLevel.ORT_LOGGING_LEVEL_ERROR };
+            runtime.options.RegisterCustomOpLibrary(library);
+            step = "session";
+            runtime.Session = new InferenceSession(canonical, runtime.options);
+            validate(runtime.Session);
+            runtime.Status = new(modelHash, tokensHash, CanonicalSenseVoiceModel.Digest(normalized), CanonicalSenseVoiceModel.Initializers(canonical),
+                CanonicalSenseVoiceModel.Digest(canonical), CanonicalSenseVoiceModel.Digest(library), Export(runtime.pin, "freevoice_vector_mode"), KnfFbank.FeatureContract)
+            { OptimizerEnvelopeSha256 = CanonicalSenseVoiceModel.Digest(envelope) };
+            return runtime;
+        }
+        catch (Exception e)
+        {
+            runtime.Dispose();
+            throw new CanonicalRuntimeUnavailable($"canonical runtime unavailable ({step}): {e.Message}", e);
+        }
+        finally { File.Delete(optimized); }
+    }
     internal static string LibraryFile => OperatingSystem.IsWindows() ? "freevoice_ort_kernels.dll"
         : OperatingSystem.IsMacOS() ? "libfreevoice_ort_kernels.dylib" : "libfreevoice_ort_kernels.so";
     /// <summary>

@@ -137,8 +137,9 @@ public sealed class PronunciationStore
         var before = LoadForEditing();
         var examples = before.Examples.ToList();
         var audioToWrite = new Dictionary<string, byte[]>();
-        foreach (var (example, clip) in additions)
+        foreach (var (added, clip) in additions)
         {
+        var example = added;
         // Ids and timestamps are filled before the audio name is built, because the file name
         // comes from the final id.
         example = example with

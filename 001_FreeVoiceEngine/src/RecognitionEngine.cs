@@ -305,7 +305,7 @@ public sealed class RecognitionEngine : IDisposable
             var acceptedBeam = HotwordAcceptance.AcceptBeam(text, beam, normalized);
             var merged = merger!.Merge(acceptedBeam.Text);
             final = merged.Text;
-            aligned = [.. acceptedBeam.Aligned, .. merged.Aligned];
+            aligned = [.. acceptedBeam.Words, .. merged.Words];
             // Words accepted by both the beam and the phonetic merge appear once.
             aligned = [.. aligned.Distinct()];
         }
