@@ -17,7 +17,7 @@ public sealed record AudioFailure(string Code, string Message)
 /// Value record, so two formats with the same field values compare equal; BlockAlign is carried as
 /// given and not computed from the other fields here.
 /// </summary>
-public sealed record AudioCaptureFormat(string Encoding, string SubFormat, int BitsPerSample, int Channels, int SampleRate, int BlockAlign);
+public sealed record AudioCaptureFormat(string Encoding, string? SubFormat, int BitsPerSample, int Channels, int SampleRate, int BlockAlign);
 
 /// <summary>
 /// BytesRecorded and BufferLength are separate fields, so a packet can report fewer recorded bytes

@@ -2,6 +2,7 @@ using NAudio.CoreAudioApi;
 using NAudio.CoreAudioApi.Interfaces;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
+using System.IO;
 using System.Runtime.InteropServices;
 namespace FreeVoice.Platform;
 
@@ -74,7 +75,7 @@ public sealed partial class AudioCaptureService : IDisposable, IMMNotificationCl
         lock (audioLock) { preference = inputPreference; silent = new(knownSilentIds); }
         // Loopback has no communications role, so following the system default turns into a plain
         // system-default choice.
-        if (LoopbackTestMode && preference.Mode == InputDeviceSelectionMode.FollowSystemDefault) preference = new(InputDeviceSelectionMode.SystemDefault, null);
+        if (LoopbackTestMode && preference.Mode == InputDeviceSelectionMode.Automatic) preference = new(InputDeviceSelectionMode.SystemDefault, null);
         var defaultId = InputDevicePolicy.Choose(preference, available, systemId, communicationsId, silent).Device?.Id;
         return available.Select(d => d with { IsDefault = d.Id == defaultId }).ToArray();
     }
@@ -96,7 +97,7 @@ public sealed partial class AudioCaptureService : IDisposable, IMMNotificationCl
             preference = inputPreference;
             silent = new(knownSilentIds);
         }
-        if (LoopbackTestMode && preference.Mode == InputDeviceSelectionMode.FollowSystemDefault)
+        if (LoopbackTestMode && preference.Mode == InputDeviceSelectionMode.Automatic)
             preference = new(InputDeviceSelectionMode.SystemDefault, null);
         return InputDevicePolicy.Choose(preference, available, available.FirstOrDefault(d => d.IsSystemDefault)?.Id, available.FirstOrDefault(d => d.IsCommunicationsDefault)?.Id, silent);
     }
@@ -229,7 +230,7 @@ public sealed partial class AudioCaptureService : IDisposable, IMMNotificationCl
         try
         {
             InputDeviceChoice? recovery = null;
-            if (InputPreference.Mode == InputDeviceSelectionMode.FollowSystemDefault && !LoopbackTestMode)
+            if (InputPreference.Mode == InputDeviceSelectionMode.Automatic && !LoopbackTestMode)
             {
                 IReadOnlyList<AudioDevice> snapshot;
                 // Uses the cached snapshot instead of enumerating devices, keeping COM enumeration
