@@ -118,7 +118,9 @@ public sealed class SessionCoordinator
         post(() => ClearObserver?.Invoke());
         Set(InputPhase.Starting);
         var started = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        work = RunAsync(purpose, target, token, started);
+        // The capture runs off the UI thread, so Delivered's synchronous hide queues behind the
+        // Changed already posted for Delivering instead of being undone by it before delivery.
+        work = Task.Run(() => RunAsync(purpose, target, token, started));
         return started.Task;
     }
 

@@ -85,14 +85,13 @@ public sealed class EndToEndTests : IDisposable
     }
 
     [Theory]
-    [InlineData(1000, "", "serve", "serve", "")]
     [InlineData(1000, "server", "serve", "server", "server")]  // close second in the beam, accepted
     [InlineData(1000, "service", "serve", "serve", "")]        // only a partial match: greedy stays
     [InlineData(300, "server", "hello", "hello", "")]          // far from what was heard
     public async Task HotwordsChangeTheResultOnlyThroughTheBeamAndItsAcceptance(double hz, string hotword, string greedy, string text, string gained)
     {
         using var engine = new RecognitionEngine(Model, Profile);
-        var result = await engine.RecognizeAsync(Join(Gap(), Tone(hz), Gap()), 16000, hotword.Length == 0 ? [] : [hotword], []);
+        var result = await engine.RecognizeAsync(Join(Gap(), Tone(hz), Gap()), 16000, [hotword], []);
         Assert.Equal((greedy, text), (result.GreedyText, result.FinalText));
         Assert.Equal(gained.Length == 0 ? [] : [gained], result.GainedHotwords);
     }

@@ -62,13 +62,14 @@ public class DeliveryTests
     [InlineData("Editable", false)]
     [InlineData("Sensitive", false)]
     [InlineData("Process", false)]
+    [InlineData("RootClass", false)]
     [InlineData("EditorClass", false)]
     [InlineData("NativeBound", false)]
     [InlineData("Unicode", false)]
     [InlineData("Focused", false)]
     public void PastesOnlyIntoNotepadEditor(string spoil, bool paste)
     {
-        var m = new InputDeliveryRoutingPolicy.Metadata(spoil != "Editable", spoil == "Sensitive", spoil == "Process" ? "wordpad" : "notepad", "Notepad",
+        var m = new InputDeliveryRoutingPolicy.Metadata(spoil != "Editable", spoil == "Sensitive", spoil == "Process" ? "wordpad" : "notepad", spoil == "RootClass" ? "WordPadClass" : "Notepad",
             spoil == "EditorClass" ? "Edit" : "RichEditD2DPT", spoil != "NativeBound", spoil != "Unicode", spoil != "Focused");
         Assert.Equal(paste, InputDeliveryRoutingPolicy.UsesClipboardPaste(m));
     }

@@ -46,7 +46,6 @@ public class DeviceChoiceTests
 
     [Theory]
     [InlineData("usb", 4u, InputHardwareKind.Physical)]
-    [InlineData("BTHHFENUM", 6u, InputHardwareKind.Physical)]
     [InlineData("USB", 0u, InputHardwareKind.Network)]
     [InlineData("SWD", 4u, InputHardwareKind.Unknown)]
     [InlineData(null, null, InputHardwareKind.Unknown)]

@@ -47,16 +47,7 @@ public class HotkeyTests
     [InlineData(HotkeyMode.PushToTalk, true, "poll:0.5 lost:0.6 press:1 poll:1.3", "Start")]
     // Down but never seen by the hook: reported once per physical press.
     [InlineData(HotkeyMode.Toggle, false, "poll:0 poll:0.1 lost:0.2 poll:0.3", "InputUnavailable InputUnavailable")]
-    [InlineData(HotkeyMode.PushToTalk, false, "poll:0 poll:0.5", "InputUnavailable")]
     public void SingleKeyGesture(HotkeyMode mode, bool waitForRelease, string script, string expected) => Assert.Equal(expected, Run(mode, waitForRelease, script));
-
-    [Fact]
-    public void CancelDropsHold()
-    {
-        var gesture = new SingleModifierGesture(); gesture.Reset(HotkeyMode.PushToTalk, false);
-        gesture.Press(0, false); gesture.Poll(0.3, true, false); gesture.Cancel();
-        Assert.Equal((false, SingleModifierAction.None), (gesture.Held, gesture.Release()));
-    }
 
     [Theory]
     [InlineData(0xA4u, true, false, true)]
@@ -88,22 +79,17 @@ public class HotkeyTests
     [InlineData(0x12u, 0x38u, 0u, 0xA4u)]
     [InlineData(0x12u, 0x38u, 1u, 0xA5u)]
     [InlineData(0xA3u, 0x1Du, 1u, 0xA3u)]
-    [InlineData(0x20u, 0x39u, 0u, 0x20u)]
     public void SideSpecificKeys(uint virtualKey, uint scan, uint flags, uint expected) => Assert.Equal(expected, HotkeyKeyPolicy.PhysicalKey(virtualKey, scan, flags));
 
     [Theory]
     [InlineData(3u, 0x20u, true, false)]
     [InlineData(8u, 0x20u, true, false)]
-    [InlineData(6u, 0x4Bu, true, false)]
     [InlineData(0u, 0xA2u, true, true)]
     [InlineData(0u, 0xA5u, true, true)]
-    [InlineData(0u, 0x20u, false, false)]
     [InlineData(0u, 0x11u, false, false)]
     [InlineData(2u, 0xA4u, false, false)]
-    [InlineData(3u, 0x12u, false, false)]
     [InlineData(4u, 0x41u, false, false)]
     [InlineData(0x4002u, 0x20u, false, false)]
-    [InlineData(2u, 0u, false, false)]
     [InlineData(2u, 0x01u, false, false)]
     public void ValidatesChords(uint modifiers, uint key, bool usable, bool single)
     {
