@@ -25,6 +25,21 @@ public sealed class CapsuleWindow : Window
     [DllImport("user32.dll", EntryPoint = "SetWindowLongPtrW")]
     private static extern nint SetWindowLongPtr(nint hwnd, int index, nint value);
 
+    /// <summary>
+    /// Called from SourceInitialized; the learning panel keeps focus in the target the same way.
+    /// </summary>
+    internal static void NeverActivate(Window window)
+    {
+        nint h = new WindowInteropHelper(window).Handle;
+        // WS_EX_NOACTIVATE + WS_EX_TOPMOST + WS_EX_TOOLWINDOW.
+        SetWindowLongPtr(h, -20, GetWindowLongPtr(h, -20) | 0x08000000 | 0x08 | 0x80);
+        // Answers 0x21 with 3 so a click on the window does not activate it and take focus
+        // from the target application.
+        HwndSource.FromHwnd(h)?.AddHook((nint _, int msg, nint _, nint _, ref bool handled) => {
+            if (msg == 0x21) { handled = true; return 3; } return 0;
+        });
+    }
+
     public event Action? StopRequested, CancelRequested;
     public event Action<object>? Evidence;
 
@@ -85,16 +100,7 @@ public sealed class CapsuleWindow : Window
         confirm = ActionButton(true, () => StopRequested?.Invoke());
         status = new TextBlock { Text = "识别中", Width = 64, Height = 22, FontFamily = new FontFamily(new Uri("pack://application:,,,/"), "./Assets/Fonts/#Noto Sans SC"), FontSize = 14, FontWeight = FontWeights.Medium, Foreground = new SolidColorBrush(Color.FromRgb(242, 241, 240)) { Opacity = .55 }, TextAlignment = TextAlignment.Center, IsHitTestVisible = false, Visibility = Visibility.Collapsed };
         AutomationProperties.SetAutomationId(status, "recognizing-label"); Canvas.SetLeft(status, 37); Canvas.SetTop(status, 6); surface.Children.Add(status);
-        SourceInitialized += (_, _) => {
-            nint h = new WindowInteropHelper(this).Handle;
-            // WS_EX_NOACTIVATE + WS_EX_TOPMOST + WS_EX_TOOLWINDOW.
-            SetWindowLongPtr(h, -20, GetWindowLongPtr(h, -20) | 0x08000000 | 0x08 | 0x80);
-            // Answers 0x21 with 3 so a click on the window does not activate it and take focus
-            // from the target application.
-            HwndSource.FromHwnd(h)?.AddHook((nint _, int msg, nint _, nint _, ref bool handled) => {
-                if (msg == 0x21) { handled = true; return 3; } return 0;
-            });
-        };
+        SourceInitialized += (_, _) => NeverActivate(this);
         // Render-priority tick about every 33.3 ms; it is created stopped and only runs while the
         // capsule is shown.
         timer = new DispatcherTimer(DispatcherPriority.Render, Dispatcher) { Interval = TimeSpan.FromTicks(1000L*10000/30) };

@@ -52,7 +52,7 @@ public sealed class DesignSurface : Canvas
         return new Border { Background = fill, CornerRadius = new(node.Radius), IsHitTestVisible = false };
     }
 
-    private static Brush? Fill(DesignNode node)
+    internal static Brush? Fill(DesignNode node)
     {
         if (node.Fills is not { Count: > 0 }) return null;
         var brush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(node.Fills[0].Color)) { Opacity = node.Fills[0].Opacity };

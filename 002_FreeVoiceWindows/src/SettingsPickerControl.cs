@@ -29,6 +29,6 @@ public sealed class SettingsPickerControl : ComboBox
         Template = ControlStyles.ComboTemplate(); ItemsSource = values; SelectedIndex = selected;
         FontFamily = new FontFamily(new Uri("pack://application:,,,/"), "./Assets/Fonts/#" + (label.Font?.Family ?? "Noto Sans SC"));
         FontWeight = DesignSurface.Weight(label); FontSize = label.Size ?? 14;
-        Foreground = DesignSurface.TextFrom(label, "").Foreground; VerticalContentAlignment = VerticalAlignment.Center;
+        Foreground = DesignSurface.Fill(label) ?? Brushes.Black; VerticalContentAlignment = VerticalAlignment.Center;
     }
 }

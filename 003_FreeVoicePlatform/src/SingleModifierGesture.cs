@@ -112,5 +112,5 @@ sealed class SingleModifierGesture
         return SingleModifierAction.None;
     }
 
-    public void Cancel() { Held = spoiled = started = unavailableReported = false; WaitingForRelease = false; }
+    public void Cancel() => Reset(mode, false);
 }
