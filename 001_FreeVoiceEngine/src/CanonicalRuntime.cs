@@ -35,6 +35,11 @@ internal sealed class CanonicalRuntime : IDisposable
             string model = Path.Combine(modelDirectory, "model.int8.onnx");
             string modelHash = CanonicalSenseVoiceModel.Digest(model), tokensHash = CanonicalSenseVoiceModel.Digest(Path.Combine(modelDirectory, "tokens.txt"));
             if (modelHash != CanonicalSenseVoiceModel.SourceHash || tokensHash != CanonicalSenseVoiceModel.TokensHash) throw new InvalidDataException("SenseVoice model or tokens hash mismatch");
+            step = "kernel library";
+            string library = Path.Combine(AppContext.BaseDirectory, LibraryFile);
+            runtime.pin = NativeLibrary.Load(library);
+            runtime.options = new SessionOptions { IntraOpNumThreads = 4, InterOpNumThreads = 4, LogSeverityLevel = OrtLoggingLevel.ORT_LOGGING_LEVEL_ERROR };
+            runtime.options.RegisterCustomOpLibrary(library);
             step = "optimizer";
             using (var optimizer = new SessionOptions { GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_EXTENDED, OptimizedModelFilePath = optimized, LogSeverityLevel = OrtLoggingLevel.ORT_LOGGING_LEVEL_ERROR })
             using (new InferenceSession(model, optimizer)) { }
@@ -42,11 +47,6 @@ internal sealed class CanonicalRuntime : IDisposable
             step = "normalisation";
             byte[] normalized = CanonicalSenseVoiceModel.NormalizeOptimizerEnvelope(envelope);
             byte[] canonical = CanonicalSenseVoiceModel.Rewrite(normalized);
-            step = "kernel library";
-            string library = Path.Combine(AppContext.BaseDirectory, LibraryFile);
-            runtime.pin = NativeLibrary.Load(library);
-            runtime.options = new SessionOptions { IntraOpNumThreads = 4, InterOpNumThreads = 4, LogSeverityLevel = OrtLoggingLevel.ORT_LOGGING_LEVEL_ERROR };
-            runtime.options.RegisterCustomOpLibrary(library);
             step = "session";
             runtime.Session = new InferenceSession(canonical, runtime.options);
             validate(runtime.Session);

@@ -12,11 +12,10 @@ namespace FreeVoice.Windows;
 public static class DesktopEvidence
 {
     [DllImport("user32.dll")] static extern bool IsWindow(nint hwnd);
-    [DllImport("user32.dll")] static extern bool GetWindowRect(nint hwnd, out PhysicalRect rect);
 
     public static void Capture(nint hwnd, string directory)
     {
-        if (!IsWindow(hwnd) || !GetWindowRect(hwnd, out var rect) || rect.Right <= rect.Left || rect.Bottom <= rect.Top)
+        if (!IsWindow(hwnd) || !WindowPlacement.GetWindowRect(hwnd, out var rect) || rect.Right <= rect.Left || rect.Bottom <= rect.Top)
             throw new InvalidOperationException("窗口不存在或没有可见区域，不能抓屏。");
         Directory.CreateDirectory(directory);
         using (var bitmap = new Bitmap(rect.Right - rect.Left, rect.Bottom - rect.Top, PixelFormat.Format32bppArgb))

@@ -22,7 +22,7 @@ public sealed class ForegroundRestore(Window window, Func<bool> inputActive, Act
     {
         timer?.Stop();
         int attempts = 0;
-        var current = timer = new DispatcherTimer(TimeSpan.FromMilliseconds(100), DispatcherPriority.ApplicationIdle, null, window.Dispatcher);
+        var current = timer = new DispatcherTimer(DispatcherPriority.ApplicationIdle, window.Dispatcher) { Interval = TimeSpan.FromMilliseconds(100) };
         current.Tick += (_, _) =>
         {
             var hwnd = new WindowInteropHelper(window).Handle;

@@ -33,7 +33,7 @@ public sealed record LaunchOptions(
             // Rejects the normal data folder and anything inside it, with a case-insensitive
             // comparison, so test runs cannot touch real preferences.
             if (full.StartsWith(ordinary + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ||
-                Path.GetFullPath(dataDirectory).Equals(ordinary, StringComparison.OrdinalIgnoreCase))
+                full.Equals(ordinary, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException("测试模式必须使用独立数据目录");
         }
         return new(arguments.Contains("--design-preview"), Value("--evidence-dir"),

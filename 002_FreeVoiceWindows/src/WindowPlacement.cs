@@ -10,14 +10,14 @@ namespace FreeVoice.Windows;
 /// </summary>
 public static class WindowPlacement
 {
-    [StructLayout(LayoutKind.Sequential)] struct NativePoint { public int X, Y; }
+    [StructLayout(LayoutKind.Sequential)] internal struct NativePoint { public int X, Y; }
     [StructLayout(LayoutKind.Sequential)] struct MonitorInfo { public int Size; public PhysicalRect Monitor, Work; public uint Flags; }
     [DllImport("user32.dll")] static extern nint GetForegroundWindow();
-    [DllImport("user32.dll")] static extern bool GetCursorPos(out NativePoint point);
+    [DllImport("user32.dll")] internal static extern bool GetCursorPos(out NativePoint point);
     [DllImport("user32.dll")] static extern nint MonitorFromPoint(NativePoint point, uint flags);
     [DllImport("user32.dll")] static extern nint MonitorFromWindow(nint hwnd, uint flags);
     [DllImport("user32.dll", EntryPoint = "GetMonitorInfoW")] static extern bool GetMonitorInfo(nint monitor, ref MonitorInfo info);
-    [DllImport("user32.dll")] static extern bool GetWindowRect(nint hwnd, out PhysicalRect rect);
+    [DllImport("user32.dll")] internal static extern bool GetWindowRect(nint hwnd, out PhysicalRect rect);
     [DllImport("user32.dll")] static extern bool SetWindowPos(nint hwnd, nint after, int x, int y, int width, int height, uint flags);
     [DllImport("shcore.dll")] static extern int GetDpiForMonitor(nint monitor, int type, out uint dpiX, out uint dpiY);
     const uint DefaultToNearest = 2, NoActivate = 0x10, NoOwnerZOrder = 0x200;

@@ -18,12 +18,16 @@ try
 {
     switch (rest)
     {
-        case ["recognize", var model, var wav, .. var hotwords]:
+        case ["recognize", var model, var wav, .. var typed]:
         {
+            // As the app does: the enabled glossary entries are the hotwords (with any typed here),
+            // the personal ones are also matched by sound, and the glossary corrects the text.
+            var entries = new GlossaryStore(Path.Combine(data, "glossary.json")).EntriesWithBuiltIns().Where(e => e.Enabled).ToArray();
             using var engine = new RecognitionEngine(model, profile);
             var samples = Read(wav);
-            var r = fallback ? await engine.RecognizeFallbackAsync(samples, 16000) : await engine.RecognizeAsync(samples, 16000, hotwords, []);
-            Console.WriteLine($"text: {r.FinalText}\ngreedy: {r.GreedyText}\ngained: {string.Join(", ", r.GainedHotwords)}\ncalibrated: {string.Join(", ", r.CalibratedWords)}");
+            var r = fallback ? await engine.RecognizeFallbackAsync(samples, 16000)
+                : await engine.RecognizeAsync(samples, 16000, [.. entries.Select(e => e.Canonical), .. typed], [.. entries.Where(e => e.Category == "personal").Select(e => e.Canonical)]);
+            Console.WriteLine($"text: {LocalTextCorrection.Apply(r.Text, entries)}\ngreedy: {r.GreedyText}\ngained: {string.Join(", ", r.GainedHotwords)}\ncalibrated: {string.Join(", ", r.CalibratedWords)}");
             Console.WriteLine(r.UsedFallback ? $"fallback: {r.FallbackReason}" : "fallback: no");
             return 0;
         }

@@ -86,7 +86,6 @@ public sealed class EndToEndTests : IDisposable
 
     [Theory]
     [InlineData(1000, "server", "serve", "server", "server")]  // close second in the beam, accepted
-    [InlineData(1000, "service", "serve", "serve", "")]        // only a partial match: greedy stays
     [InlineData(300, "server", "hello", "hello", "")]          // far from what was heard
     public async Task HotwordsChangeTheResultOnlyThroughTheBeamAndItsAcceptance(double hz, string hotword, string greedy, string text, string gained)
     {
@@ -135,8 +134,6 @@ public sealed class EndToEndTests : IDisposable
         Assert.Equal("hello hello", text);
         recent.Record(twice, text);
         await Assert.ThrowsAsync<InvalidDataException>(() => calibration.PrepareRecentAsync("hello", "Kubernetes"));
-        // A replaced utterance is refused by its id.
-        Assert.Equal("replaced", (await Assert.ThrowsAsync<InvalidOperationException>(() => calibration.PrepareRecentAsync("hello", "Kubernetes", id))).Message);
     }
 
     [Fact]

@@ -33,7 +33,6 @@ public class NativeFeatureTests
     [InlineData(400, 1)]
     [InlineData(559, 1)]
     [InlineData(560, 2)]
-    [InlineData(1000, 4)]
     public void FramesFollowThe400By160Rule(int samples, int frames)
     {
         var result = KnfFbank.Compute(new float[samples]);

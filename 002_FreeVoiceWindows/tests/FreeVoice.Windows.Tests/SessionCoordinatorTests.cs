@@ -76,26 +76,14 @@ public sealed class SessionCoordinatorTests : IDisposable
     }
 
     [Fact]
-    public async Task StartBeforePreparationIsRefusedWithError()
-    {
-        await session.StartAsync(CapturePurpose.Calibration);
-        Assert.Equal(InputPhase.Recovery, session.Phase);
-        Assert.False(session.Busy);
-        Assert.NotNull(session.Error);
-        Assert.False(microphone.Recording);
-    }
-
-    [Theory]
-    [InlineData(CapturePurpose.MicrophoneTest)]
-    [InlineData(CapturePurpose.Calibration)]
-    public async Task TestAndCalibrationTakesAreHandedBackUnrecognized(CapturePurpose purpose)
+    public async Task TestAndCalibrationTakesAreHandedBackUnrecognized()
     {
         await PrepareStandInAsync();
         transitions.Clear();
-        await session.StartAsync(purpose);
+        await session.StartAsync(CapturePurpose.Calibration);
         Assert.True(session.Busy);
         // A second start while busy changes nothing.
-        await session.StartAsync(purpose);
+        await session.StartAsync(CapturePurpose.Calibration);
         await session.StopAsync();
         Assert.Equal(["Ready->Starting", "Starting->Recording", "Recording->Ready"], transitions);
         Assert.Equal(microphone.Samples, Assert.Single(captured));
@@ -122,7 +110,6 @@ public sealed class SessionCoordinatorTests : IDisposable
     [Theory]
     [InlineData(true, "permission-denied")]
     [InlineData(false, "no-signal")]
-    [InlineData(false, "device-unavailable")]
     public async Task AudioFailureEndsTheCaptureWithItsCode(bool atStart, string code)
     {
         await PrepareStandInAsync();

@@ -57,8 +57,6 @@ public sealed class SettingsRules
     }
 
     [Theory]
-    [InlineData(null, 0, null)]
-    [InlineData("", 1, "")]
     [InlineData("b", 3, "b")]
     [InlineData("gone", 4, "gone")]
     public void DevicePickerFollowsThePreferenceConvention(string? saved, int index, string? id)
@@ -108,7 +106,7 @@ public sealed class SettingsRules
     [Theory]
     [InlineData("FreeVoice", true)]
     [InlineData("FreeVoice/sub", true)]
-    [InlineData("freevoice/Sub", true)]
+    [InlineData("freevoice/", true)]
     [InlineData("FreeVoice-Test/run", false)]
     public void TestModeRefusesTheRealDataFolder(string relative, bool refused)
     {

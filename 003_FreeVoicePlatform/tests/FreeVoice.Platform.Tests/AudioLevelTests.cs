@@ -39,15 +39,12 @@ public class AudioLevelTests
     [InlineData(1.4, 19200L, 0f, 16000, InputSignalWatchdog.Decision.Waiting)]
     [InlineData(1.6, 19199L, 0f, 16000, InputSignalWatchdog.Decision.Waiting)]
     [InlineData(1.6, 57599L, 0f, 48000, InputSignalWatchdog.Decision.Waiting)]
-    public void WatchdogVerdicts(double elapsed, long samples, float peak, int rate, InputSignalWatchdog.Decision expected) =>
-        Assert.Equal(expected, new InputSignalWatchdog().Observe(elapsed, samples, peak, rate));
-
-    [Fact]
-    public void WatchdogVerdictHoldsUntilRearm()
+    public void WatchdogVerdicts(double elapsed, long samples, float peak, int rate, InputSignalWatchdog.Decision expected)
     {
         var watchdog = new InputSignalWatchdog();
-        Assert.Equal(InputSignalWatchdog.Decision.Fault, watchdog.Observe(2, 0, 0));
-        Assert.Equal(InputSignalWatchdog.Decision.Fault, watchdog.Observe(0.1, 100, 0.5f));
+        Assert.Equal(expected, watchdog.Observe(elapsed, samples, peak, rate));
+        // A verdict holds until Rearm: a loud frame after a fault changes nothing until then.
+        Assert.Equal(expected == InputSignalWatchdog.Decision.Waiting ? InputSignalWatchdog.Decision.Healthy : expected, watchdog.Observe(0.1, 100, 0.5f));
         watchdog.Rearm();
         Assert.Equal(InputSignalWatchdog.Decision.Healthy, watchdog.Observe(0.1, 100, 0.5f));
     }

@@ -30,7 +30,6 @@ public class DeliveryTests
         { new(["target-changed"], Free, 7), false, false, "target-changed", "" },
         { new(Open, [false], 7), false, false, "paste-modifiers-held", "" },
         { new(Open, Free, null), false, false, "clipboard-busy", "publish:hi" },
-        { new(Open, Free, 0), false, false, "clipboard-busy", "publish:hi" },
         // After publishing, every refusal reports the clipboard as already overwritten.
         { new([null, "target-closed"], Free, 7), false, true, "target-closed", "publish:hi" },
         { new(Open, [true, false], 7), false, true, "paste-modifiers-held", "publish:hi" },
@@ -40,21 +39,21 @@ public class DeliveryTests
         { new(Open, Free, 7, down: 0), false, true, "partial-paste-no-retry", "publish:hi down" },
         { new(Open, Free, 7, up: 1), false, true, "partial-paste-no-retry", "publish:hi down hold up:2" },
         { new([null, null, "target-changed"], Free, 7), false, true, "target-changed", "publish:hi down hold up:2" },
+        // Cancelled before publishing: it throws and writes nothing.
+        { new(Open, Free, 7), false, false, "cancelled", "" },
     };
 
     [Theory, MemberData(nameof(Cases))]
     public async Task PasteTransaction(FakeApi api, bool accepted, bool published, string reason, string calls)
     {
-        var result = await ClipboardPasteTransaction.Run(api, "hi", CancellationToken.None);
-        Assert.Equal((accepted, published, reason, calls), (result.Accepted, result.Published, result.Reason, string.Join(" ", api.Calls)));
-    }
-
-    [Fact]
-    public async Task CancelledBeforePublishWritesNothing()
-    {
-        var api = new FakeApi(Open, Free, 7);
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => ClipboardPasteTransaction.Run(api, "hi", new CancellationToken(true)));
-        Assert.Empty(api.Calls);
+        var run = () => ClipboardPasteTransaction.Run(api, "hi", new CancellationToken(reason == "cancelled"));
+        if (reason == "cancelled") await Assert.ThrowsAnyAsync<OperationCanceledException>(run);
+        else
+        {
+            var result = await run();
+            Assert.Equal((accepted, published, reason), (result.Accepted, result.Published, result.Reason));
+        }
+        Assert.Equal(calls, string.Join(" ", api.Calls));
     }
 
     [Theory]

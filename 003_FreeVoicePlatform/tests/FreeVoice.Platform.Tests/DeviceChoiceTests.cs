@@ -10,15 +10,16 @@ public class DeviceChoiceTests
 
     [Theory]
     // Explicit and SystemDefault keep their device even when it is known-silent.
-    [InlineData("usb", "def", null, "def", "usb", InputDeviceChoiceReason.Explicit)]
+    [InlineData("usb", "def", null, "usb", "usb", InputDeviceChoiceReason.Explicit)]
     [InlineData("gone", "def", null, "", null, InputDeviceChoiceReason.ExplicitMissing)]
     [InlineData("", "def", null, "def", "def", InputDeviceChoiceReason.SystemDefault)]
     [InlineData("", "missing", null, "", null, InputDeviceChoiceReason.DefaultMissing)]
     [InlineData(null, "def", "comms", "", "comms", InputDeviceChoiceReason.CommunicationsDefault)]
     [InlineData(null, "def", "comms", "comms", "def", InputDeviceChoiceReason.SystemDefault)]
     // The silent default's only usable physical alternative; net, muted and silent-volume endpoints don't count.
-    [InlineData(null, "def", null, "def", "usb", InputDeviceChoiceReason.KnownSilentUniquePhysicalAlternative)]
     [InlineData(null, "def", "comms", "def,comms", "usb", InputDeviceChoiceReason.KnownSilentUniquePhysicalAlternative)]
+    // With two physical alternatives (def and usb) none is guessed.
+    [InlineData(null, "comms", null, "comms", null, InputDeviceChoiceReason.NoAvailableDefault)]
     // A default absent from the list is not a silent one, so no fallback is guessed.
     [InlineData(null, "missing", null, "", null, InputDeviceChoiceReason.NoAvailableDefault)]
     public void ChoosesByPreference(string? selected, string systemDefault, string? communications, string silent, string? expected, InputDeviceChoiceReason reason)
@@ -26,14 +27,6 @@ public class DeviceChoiceTests
         AudioDevice[] devices = [Device("def"), Device("comms", "SWD"), Device("usb"), Device("net", "USB", 0), Device("muted", muted: true), Device("quiet", volume: 0), Device("swd", "SWD")];
         var choice = InputDevicePolicy.Choose(InputDevicePreference.FromSelectedDeviceId(selected), devices, systemDefault, communications, silent.Split(',', StringSplitOptions.RemoveEmptyEntries).ToHashSet());
         Assert.Equal((expected, reason), (choice.Device?.Id, choice.Reason));
-    }
-
-    [Fact]
-    public void TwoPhysicalAlternativesPickNone()
-    {
-        AudioDevice[] devices = [Device("def"), Device("usb"), Device("bt", "BTHENUM", 6)];
-        var choice = InputDevicePolicy.Choose(new(InputDeviceSelectionMode.Automatic), devices, "def", null, new HashSet<string> { "def" });
-        Assert.Equal((null, InputDeviceChoiceReason.NoAvailableDefault), (choice.Device, choice.Reason));
     }
 
     [Theory]

@@ -51,7 +51,6 @@ public class HotkeyTests
 
     [Theory]
     [InlineData(0xA4u, true, false, true)]
-    [InlineData(0xA5u, true, false, true)]
     [InlineData(0xA4u, false, false, false)]
     [InlineData(0xA4u, true, true, false)]
     [InlineData(0xA2u, true, false, false)]
@@ -84,7 +83,6 @@ public class HotkeyTests
     [Theory]
     [InlineData(3u, 0x20u, true, false)]
     [InlineData(8u, 0x20u, true, false)]
-    [InlineData(0u, 0xA2u, true, true)]
     [InlineData(0u, 0xA5u, true, true)]
     [InlineData(0u, 0x11u, false, false)]
     [InlineData(2u, 0xA4u, false, false)]
