@@ -59,7 +59,7 @@ public sealed class SoundfieldView : FrameworkElement
     }
 
     private static double Number(XElement element, string name) => element.Attribute(name) is { } a ? double.Parse(a.Value.Replace("px", ""), CultureInfo.InvariantCulture) : 0;
-    private static Brush? Paint(string value) => value == "none" ? null : new SolidColorBrush((Color)ColorConverter.ConvertFromString(value));
+    private static Brush? Paint(string value) => value == "none" ? null : DesignSurface.Brush(value);
     private static PenLineCap Cap(XElement element) => element.Attribute("stroke-linecap")?.Value switch { "round" => PenLineCap.Round, "square" => PenLineCap.Square, _ => PenLineCap.Flat };
 
     protected override void OnRender(DrawingContext drawingContext)

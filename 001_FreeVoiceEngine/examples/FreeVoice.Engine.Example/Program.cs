@@ -8,7 +8,7 @@ bool fallback = rest.Remove("--fallback");
 int at = rest.IndexOf("--data");
 string data = at >= 0 && at + 1 < rest.Count ? rest[at + 1] : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FreeVoice");
 if (at >= 0) rest.RemoveRange(at, Math.Min(2, rest.Count - at));
-string profile = Path.Combine(data, "pronunciation-profile.json");
+string profile = Path.Combine(data, "pronunciation-profile.json"), glossary = Path.Combine(data, "glossary.json");
 float[] Read(string file)
 {
     var (samples, rate) = AudioData.ReadWav(file);
@@ -22,7 +22,7 @@ try
         {
             // As the app does: the enabled glossary entries are the hotwords (with any typed here),
             // the personal ones are also matched by sound, and the glossary corrects the text.
-            var entries = new GlossaryStore(Path.Combine(data, "glossary.json")).EntriesWithBuiltIns().Where(e => e.Enabled).ToArray();
+            var entries = new GlossaryStore(glossary).EntriesWithBuiltIns().Where(e => e.Enabled).ToArray();
             using var engine = new RecognitionEngine(model, profile);
             var samples = Read(wav);
             var r = fallback ? await engine.RecognizeFallbackAsync(samples, 16000)
@@ -34,7 +34,7 @@ try
         case ["learn", var model, var wav, var heard, var word]:
         {
             using var engine = new RecognitionEngine(model, profile);
-            var calibration = new CalibrationService(engine, new PronunciationStore(profile), new GlossaryStore(Path.Combine(data, "glossary.json")));
+            var calibration = new CalibrationService(engine, new PronunciationStore(profile), new GlossaryStore(glossary));
             var prepared = await calibration.PrepareFileAsync(Read(wav), heard, word);
             calibration.Commit(prepared);
             Console.WriteLine($"learned {word} from \"{heard}\" ({prepared.Example.HeardForm}, {prepared.Example.Duration:0.00} s)");
@@ -43,7 +43,7 @@ try
         case ["calibrate", var model, var word, var wav1, var wav2, var wav3]:
         {
             using var engine = new RecognitionEngine(model, profile);
-            var calibration = new CalibrationService(engine, new PronunciationStore(profile), new GlossaryStore(Path.Combine(data, "glossary.json")));
+            var calibration = new CalibrationService(engine, new PronunciationStore(profile), new GlossaryStore(glossary));
             foreach (var wav in new[] { wav1, wav2, wav3 }) calibration.AddRecording(Read(wav), word);
             calibration.CommitThreeRecordings();
             Console.WriteLine($"calibrated {word} from 3 takes");
@@ -62,6 +62,6 @@ catch (Exception e)
 int Saved(string word)
 {
     int templates = new PronunciationStore(profile).Load().Examples.Count(e => e.Canonical.Equals(word, StringComparison.OrdinalIgnoreCase));
-    Console.WriteLine($"{profile}: {templates} template(s) of {word}; personal words: {string.Join(", ", new GlossaryStore(Path.Combine(data, "glossary.json")).PersonalWords())}");
+    Console.WriteLine($"{profile}: {templates} template(s) of {word}; personal words: {string.Join(", ", new GlossaryStore(glossary).PersonalWords())}");
     return 0;
 }
