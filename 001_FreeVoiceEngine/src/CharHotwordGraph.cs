@@ -73,9 +73,11 @@ public sealed class CharHotwordGraph
             else
             {
                 // Takes back the unit credit earned along the abandoned path, then retries this
-                // rune from the root.
+                // rune from the root, where a one-rune word completes at once.
                 bonus -= depth[node] * unit;
-                if (children[0].TryGetValue(piece, out child)) { node = child; bonus += unit; }
+                if (children[0].TryGetValue(piece, out child) && end[child] && children[child].Count == 0)
+                { bonus += unit + depth[child] * (unit / partial - unit) + unit / partial; node = 0; }
+                else if (children[0].TryGetValue(piece, out child)) { node = child; bonus += unit; }
                 else node = 0;
             }
         }

@@ -22,7 +22,7 @@ public sealed class RecentUtteranceStore(TimeSpan? ttl = null, Func<DateTimeOffs
     private readonly TimeSpan ttl = ttl ?? TimeSpan.FromMinutes(3);
     private readonly Func<DateTimeOffset> now = now ?? (() => DateTimeOffset.UtcNow);
     private readonly object sync = new();
-    private readonly Dictionary<Guid, string> retired = [];
+    private readonly OrderedDictionary<Guid, string> retired = [];
     private RecentUtterance? stored;
     private System.Threading.Timer? purge;
 

@@ -85,7 +85,6 @@ public sealed class RecognitionEngine : IDisposable
                 canonicalRuntime = CanonicalRuntime.Create(modelDirectory, model =>
                 {
                     ValidateModelContract(model);
-                    modelValidated = true;
                 });
                 session = canonicalRuntime.Session;
                 CanonicalStatus = canonicalRuntime.Status;

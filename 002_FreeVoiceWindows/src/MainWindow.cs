@@ -168,7 +168,7 @@ public sealed class MainWindow:Window{
  /// Only non-input captures are cancelled. A push-to-talk input recording keeps running while the
  /// window is hidden.
  /// </summary>
- void CloseToTray(){if(purpose!=CapturePurpose.Input)if(session?.Busy==true){session.Cancel();ClearDraft();page="dictionary";}Hide();}
+ void CloseToTray(){if(purpose!=CapturePurpose.Input)if(session?.Busy==true){session.Cancel();ClearDraft();Navigate("dictionary");}Hide();}
  public void Restore(){Show();WindowState=WindowState.Normal;Activate();}
  /// <summary>
  /// One ForegroundRestore is created lazily and reused for every tray restore.

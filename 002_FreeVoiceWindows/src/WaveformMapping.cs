@@ -75,7 +75,7 @@ public sealed class WaveformEnvelope(int count)
             previousReduceMotion = ReduceMotion;
         }
         silentSeconds = target == 0 ? silentSeconds + dt : 0;
-        smooth += (1-Math.Pow(0, dt*30))*(Math.Clamp(target,0,1)-smooth);
+        smooth += (1-Math.Exp(-dt*30))*(Math.Clamp(target,0,1)-smooth);
         var tau = smooth > envelope ? .04 : .08;
         envelope += (1-Math.Exp(-dt/tau))*(smooth-envelope);
         var activityTarget = Math.Min(Math.Clamp(target,0,1)/.4, 1);

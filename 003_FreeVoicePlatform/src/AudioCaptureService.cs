@@ -105,10 +105,11 @@ public sealed partial class AudioCaptureService : IDisposable, IMMNotificationCl
     public async Task StartAsync(CancellationToken ct = default)
     {
         await lifecycle.WaitAsync(ct).ConfigureAwait(false);
+        bool active = recording;
         try
         {
             ObjectDisposedException.ThrowIf(disposed, this);
-            if (recording) throw new InvalidOperationException("Capture already active");
+            if (active) throw new InvalidOperationException("Capture already active");
             long session;
             lock (audioLock)
             {
@@ -124,7 +125,8 @@ public sealed partial class AudioCaptureService : IDisposable, IMMNotificationCl
             // the new session alone.
             cancellation = ct.Register(() => _ = Task.Run(() => StopSessionAsync(session)));
         }
-        catch (Exception ex)
+        // A call while a capture is active leaves that capture running.
+        catch (Exception ex) when (!active)
         {
             CloseCapture(); recording = false;
             // E_ACCESSDENIED is treated as a permission failure even when the exception type is

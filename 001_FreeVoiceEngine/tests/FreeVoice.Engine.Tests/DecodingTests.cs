@@ -48,6 +48,7 @@ public sealed class DecodingTests
     [Theory]
     [InlineData("用 pie torch 训练", "", "PyTorch", "用 PyTorch 训练", "PyTorch")]  // two heard words can form one term
     [InlineData("servr 挂了", "", "Server", "Server 挂了", "Server")]
+    [InlineData("plumer 来了", "", "Plumber", "Plumber 来了", "Plumber")]  // the B of UMB before ER is silent
     [InlineData("kafca streams", "Kafka,KafkaStreams", "Kafka", "KafkaStreams", "KafkaStreams")]  // a following word completing a known spelling is absorbed
     [InlineData("docker", "", "Docker", "docker", "")]           // an exactly heard word is never replaced
     [InlineData("doker", "", "Docker,Dokker", "doker", "")]      // a code shared by two spellings is ambiguous
@@ -60,4 +61,8 @@ public sealed class DecodingTests
         var merged = new PhoneticHotwordMerger(List(words), List(phonetic)).Merge(text);
         Assert.Equal((expected, used), (merged.Text, string.Join(",", merged.Words)));
     }
+
+    [Fact]
+    public void PhoneticKeySkipsCharactersThatAreNotLetters() =>
+        Assert.Equal("JNSM0", DoubleMetaphone.Primary("John Smith"));
 }

@@ -207,5 +207,8 @@ public sealed class RecentUtteranceTests
         store.Clear();
         Assert.Equal("cleared", Refusal(() => store.Lookup(second)));
         Assert.Equal("none", Refusal(() => store.Lookup()));
+        Guid last = Guid.Empty;
+        for (int i = 0; i < 9; i++) { last = store.Record([0.5f], "c"); store.Clear(); }
+        Assert.Equal("cleared", Refusal(() => store.Lookup(last)));  // past eight retired ids the oldest is dropped, not the newest
     }
 }
