@@ -75,10 +75,9 @@ public sealed class CharHotwordGraph
                 // Takes back the unit credit earned along the abandoned path, then retries this
                 // rune from the root, where a one-rune word completes at once.
                 bonus -= depth[node] * unit;
-                if (children[0].TryGetValue(piece, out child) && end[child] && children[child].Count == 0)
-                { bonus += unit + depth[child] * (unit / partial - unit) + unit / partial; node = 0; }
-                else if (children[0].TryGetValue(piece, out child)) { node = child; bonus += unit; }
-                else node = 0;
+                if (!children[0].TryGetValue(piece, out child)) node = 0;
+                else if (end[child] && children[child].Count == 0) { bonus += unit + depth[child] * (unit / partial - unit) + unit / partial; node = 0; }
+                else { node = child; bonus += unit; }
             }
         }
         return (node, bonus);
