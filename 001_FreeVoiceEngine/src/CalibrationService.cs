@@ -169,7 +169,7 @@ public sealed class CalibrationService(
         try
         {
             // The glossary is saved first; if the pronunciation revert then fails, the state read
-            // at line 133 is put back.
+            // above is put back.
             if (transaction.GlossaryBefore is not null) { glossary!.Save(transaction.GlossaryBefore); saved = true; }
             store.Revert(transaction.Pronunciation);
         }

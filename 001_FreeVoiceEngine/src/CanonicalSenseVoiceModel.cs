@@ -46,11 +46,10 @@ internal static class CanonicalSenseVoiceModel
             int begin = p;
             ulong tag = Varint(data, ref p, end);
             // The low three bits of the tag are the wire type and the rest is the field number.
-            // `wire` holds the field number and `type` the wire type, and they are stored in that
-            // order. Only wire types 0, 1, 2 and 5 are accepted, so group encodings throw.
-            int wire = checked((int)(tag >> 3)), type = (int)(tag & 7);
+            // Only wire types 0, 1, 2 and 5 are accepted, so group encodings throw.
+            int number = checked((int)(tag >> 3)), wire = (int)(tag & 7);
             int contentPosition = p;
-            switch (type)
+            switch (wire)
             {
                 case 0:
                     Varint(data, ref p, end);
@@ -71,8 +70,8 @@ internal static class CanonicalSenseVoiceModel
             }
             // The bounds check runs after `p` has moved past the content, so a length or fixed
             // width that runs beyond `end` is rejected. Field number 0 is never valid in protobuf.
-            if (wire == 0 || p > end) throw new InvalidDataException("ONNX field out of bounds");
-            fields.Add(new(wire, type, begin, contentPosition, p));
+            if (number == 0 || p > end) throw new InvalidDataException("ONNX field out of bounds");
+            fields.Add(new(number, wire, begin, contentPosition, p));
         }
         return fields;
     }
@@ -220,43 +219,43 @@ internal static class CanonicalSenseVoiceModel
         }
         // Domain is optional here, so the default domain is keyed by "". Two imports with the same
         // domain make ToDictionary throw.
-        var roleNames = roots.Where(p => p.Number == 8).ToDictionary(p => Name(source, p, 1, true));
+        var opsetImports = roots.Where(p => p.Number == 8).ToDictionary(p => Name(source, p, 1, true));
         // A leftover "freevoice.diag" import is accepted only in this exact form: a domain and
         // then a varint field 2 equal to 1000, with nothing else. It is later dropped from the
         // output.
-        if (roleNames.Remove("freevoice.diag", out var recordedRole))
+        if (opsetImports.Remove("freevoice.diag", out var diagImport))
         {
-            var recordedFields = Fields(source, recordedRole.Content, recordedRole.End);
-            if (recordedFields.Count != 2 || recordedFields[1].Number != 2 || recordedFields[1].Wire != 0)
+            var diagFields = Fields(source, diagImport.Content, diagImport.End);
+            if (diagFields.Count != 2 || diagFields[1].Number != 2 || diagFields[1].Wire != 0)
                 throw new InvalidDataException("optimizer redundant import");
-            int versionPosition = recordedFields[1].Content;
-            if (Varint(source, ref versionPosition, recordedFields[1].End) != 1000UL || versionPosition != recordedFields[1].End)
+            int versionPosition = diagFields[1].Content;
+            if (Varint(source, ref versionPosition, diagFields[1].End) != 1000UL || versionPosition != diagFields[1].End)
                 throw new InvalidDataException("optimizer redundant import version");
         }
         var metadata = roots.Where(p => p.Number == 14).ToDictionary(p => Name(source, p, 1));
         // Opset and metadata counts must equal the recipe's, because their entries are emitted in
         // recipe order into the existing slots.
-        if (roleNames.Count != recipe.Opsets.Length || metadata.Count != recipe.Metadata.Length) throw new InvalidDataException("optimizer envelope field count");
-        using var withoutHash = new MemoryStream(source.Length + 4096);
+        if (opsetImports.Count != recipe.Opsets.Length || metadata.Count != recipe.Metadata.Length) throw new InvalidDataException("optimizer envelope field count");
+        using var output = new MemoryStream(source.Length + 4096);
         int nextOpset = 0, nextMetadata = 0;
         foreach (var value in roots)
         {
             if (value.Number == 7)
             {
-                Header(withoutHash, 7, checked((int)graphStream.Length));
+                Header(output, 7, checked((int)graphStream.Length));
                 graphStream.Position = 0;
-                graphStream.CopyTo(withoutHash);
+                graphStream.CopyTo(output);
             }
             else if (value.Number == 8)
             {
                 // `nextOpset` advances only for imports that are kept, so the diag entry's slot
                 // produces no output.
-                if (Name(source, value, 1, true) != "freevoice.diag") Raw(withoutHash, source, roleNames[recipe.Opsets[nextOpset++]]);
+                if (Name(source, value, 1, true) != "freevoice.diag") Raw(output, source, opsetImports[recipe.Opsets[nextOpset++]]);
             }
-            else if (value.Number == 14) Raw(withoutHash, source, metadata[recipe.Metadata[nextMetadata++]]);
-            else Raw(withoutHash, source, value);
+            else if (value.Number == 14) Raw(output, source, metadata[recipe.Metadata[nextMetadata++]]);
+            else Raw(output, source, value);
         }
-        byte[] normalized = withoutHash.ToArray();
+        byte[] normalized = output.ToArray();
         if (Digest(normalized) != OptimizedHash || Initializers(normalized) != InitializerHash)
         {
             // The rejected buffer is zeroed before the exception leaves.
@@ -298,7 +297,7 @@ internal static class CanonicalSenseVoiceModel
             // The node's start offset is unique within the graph, so it identifies which graph
             // field to swap.
             replacements[node.Start] = bytes;
-            // `extra` is the net size change of the graph payload. The graph header at 264 uses it
+            // `extra` is the net size change of the graph payload. The graph header below uses it
             // to write its new length without buffering the graph first. For example, a node
             // growing from 40 to 62 bytes adds 22.
             extra = checked(extra + bytes.Length - (node.End - node.Start));
@@ -321,7 +320,7 @@ internal static class CanonicalSenseVoiceModel
         }
         // The diag opset import is appended after all original root fields with version 1, which
         // is a varint in field 2.
-        using (var role = new MemoryStream()) { Text(role, 1, "freevoice.diag"); WriteVarint(role, (2 << 3) | 0); WriteVarint(role, 1); Header(rewritten, 8, checked((int)role.Length)); role.Position = 0; role.CopyTo(rewritten); }
+        using (var opsetImport = new MemoryStream()) { Text(opsetImport, 1, "freevoice.diag"); WriteVarint(opsetImport, (2 << 3) | 0); WriteVarint(opsetImport, 1); Header(rewritten, 8, checked((int)opsetImport.Length)); opsetImport.Position = 0; opsetImport.CopyTo(rewritten); }
         // Two metadata_props entries (field 14, with key 1 and value 2) are appended after the
         // opset import. Their order affects the final digest.
         var provenanceFields = new (string Key, string Value)[] { ("freevoice_control_source_sha256", "2323662bf2a990ca3ad5207497c9351f4c41cd8155abbe3575d67b815939cf45"), ("freevoice_control_mode", "all") };
