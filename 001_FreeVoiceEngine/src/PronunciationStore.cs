@@ -157,8 +157,8 @@ public sealed class PronunciationStore
             throw new InvalidDataException("发音模板无效或ID重复");
         // At most 64 examples overall and 5 per canonical word, compared case-insensitively; the
         // list includes earlier items of this batch.
-        if (examples.Count >= 64 ||
-            examples.Count(x => x.Canonical.Equals(example.Canonical, StringComparison.OrdinalIgnoreCase)) >= 5)
+        if (examples.Count >= PronunciationProfile.MaximumExamples ||
+            examples.Count(x => x.Canonical.Equals(example.Canonical, StringComparison.OrdinalIgnoreCase)) >= PronunciationProfile.MaximumPerWord)
             throw new InvalidDataException("达到发音模板上限");
         // A DTW distance below 0.01 to an existing sample of the same word counts as a duplicate
         // recording.
