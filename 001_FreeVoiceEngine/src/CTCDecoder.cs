@@ -67,7 +67,7 @@ public sealed class CTCDecoder
     public Decoding Decode(float[] logits, int totalFrames, int vocab, int firstFrame = 4)
     {
         var timestamps = new List<int>();
-        var emissions = new List<int>();
+        var greedy = new List<int>();
         int prev = -1;
         // Prefix tree of emitted tokens. Id 0 is the empty prefix, with token -1 and parent -1.
         var parents = new List<int> { -1 };
@@ -110,7 +110,7 @@ public sealed class CTCDecoder
             // The first candidate drives the greedy transcript: it collapses repeats and drops
             // blanks.
             int best = candidates[0];
-            if (best != prev && best != 0) { emissions.Add(best); timestamps.Add(t - firstFrame); }
+            if (best != prev && best != 0) { greedy.Add(best); timestamps.Add(t - firstFrame); }
             prev = best;
             if (graph == null) continue;
             double blankScore = row[0];
@@ -156,7 +156,7 @@ public sealed class CTCDecoder
             for (int i = 0; i < Math.Min(beamSize, next.Count); i++) beam.Add(next[i]);
         }
         if (graph == null)
-            return new Decoding(emissions.ToArray(), emissions.ToArray(), timestamps.ToArray());
+            return new Decoding(greedy.ToArray(), greedy.ToArray(), timestamps.ToArray());
         int pick = 0; double bestRank = double.NegativeInfinity;
         for (int i = 0; i < beam.Count; i++)
         {
@@ -170,7 +170,7 @@ public sealed class CTCDecoder
         for (int prefix = beam[pick].Prefix; prefix > 0; prefix = parents[prefix])
             result.Add(tokens[prefix]);
         result.Reverse();
-        return new Decoding(result.ToArray(), emissions.ToArray(), timestamps.ToArray());
+        return new Decoding(result.ToArray(), greedy.ToArray(), timestamps.ToArray());
     }
 
     public record Decoding(int[] Beam, int[] Greedy, int[] Emissions);

@@ -112,9 +112,9 @@ public static class PronunciationMatcher {
             // Skip candidates whose frame count (halved, as the comparison sequence is
             // downsampled) is more than twice or less than half every example's length.
             if (!compared.Any(e => Math.Max(e.Sequence.Rows.Length, rows) <= 2 * Math.Min(e.Sequence.Rows.Length, rows))) continue;
-            var found0 = Best(frames.Features(candidate.LowerFrame, candidate.UpperFrame), compared);
+            var best = Best(frames.Features(candidate.LowerFrame, candidate.UpperFrame), compared);
             // A match that equals the heard text needs no replacement.
-            if (found0 is null || found0.Value.Text.Equals(candidate.Text, StringComparison.OrdinalIgnoreCase)) continue;
+            if (best is null || best.Value.Text.Equals(candidate.Text, StringComparison.OrdinalIgnoreCase)) continue;
             // Only spans in stretches the greedy and final transcripts share are kept, so offsets
             // map from greedy to final positions; the opcodes are computed once, on the first
             // candidate that needs them.
@@ -122,7 +122,7 @@ public static class PronunciationMatcher {
             var opcode = unchanged.FirstOrDefault(op => op.I1 <= candidate.Start && candidate.End <= op.I2);
             if (opcode is null) continue;
             var j1 = opcode.J1 + candidate.Start - opcode.I1;
-            found.Add((j1, j1 + candidate.End - candidate.Start, found0.Value.Text, found0.Value.Distance));
+            found.Add((j1, j1 + candidate.End - candidate.Start, best.Value.Text, best.Value.Distance));
         }
         var accepted = new List<(int Start, int End, string Text, double Distance)>();
         // Overlaps are resolved by taking the closest match first and, on ties, the shorter span.

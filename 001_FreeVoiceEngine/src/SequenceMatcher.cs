@@ -26,17 +26,17 @@ public sealed class SequenceMatcher
             positions.Add(i);
         }
 
-        var queue = new Stack<(int a0, int a1, int b0, int b1)>();
-        queue.Push((0, source.Length, 0, target.Length));
+        var pending = new Stack<(int a0, int a1, int b0, int b1)>();
+        pending.Push((0, source.Length, 0, target.Length));
         var blocks = new List<(int a, int b, int size)>();
-        while (queue.TryPop(out var region))
+        while (pending.TryPop(out var region))
         {
             var (ai, bi, size) = Longest(region.a0, region.a1, region.b0, region.b1, map);
             if (size > 0)
             {
                 blocks.Add((ai, bi, size));
-                queue.Push((region.a0, ai, region.b0, bi));
-                queue.Push((ai + size, region.a1, bi + size, region.b1));
+                pending.Push((region.a0, ai, region.b0, bi));
+                pending.Push((ai + size, region.a1, bi + size, region.b1));
             }
         }
 
