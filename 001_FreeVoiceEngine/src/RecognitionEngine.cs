@@ -316,8 +316,7 @@ public sealed class RecognitionEngine : IDisposable
         if (calibrationTemplates.Length > 0)
         {
             var candidates = PronunciationMatcher.Candidates(decodePasses.Greedy, decodePasses.Emissions, tokenizer);
-            var calibrated = PronunciationMatcher.Apply(text, final, candidates, frames, calibrationTemplates);
-            (final, pronunciation) = calibrated;
+            (final, pronunciation) = PronunciationMatcher.Apply(text, final, candidates, frames, calibrationTemplates);
         }
         token.ThrowIfCancellationRequested();
         var calibrationMs = sw.Elapsed.TotalMilliseconds;
