@@ -53,7 +53,7 @@ public sealed class GlossaryStore
             : e).ToArray();
     }
 
-    /// <summary>User graph overrides same-Id built-in; built-ins fill only missing Ids.</summary>
+    /// <summary>User entry overrides same-Id built-in; built-ins fill only missing Ids.</summary>
     public GlossaryEntry[] EntriesWithBuiltIns()
     {
         GlossaryEntry[] loaded = LoadForEditing();
