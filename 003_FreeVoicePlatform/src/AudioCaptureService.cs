@@ -217,14 +217,14 @@ public sealed partial class AudioCaptureService : IDisposable, IMMNotificationCl
     }
     private void WatchSignal()
     {
-        long session;
+        long generation;
         lock (audioLock)
         {
             // signalFailure latches after the first fault, so one silent binding reports no-signal
             // only once even though the timer keeps firing every 100 ms.
             if (!recording || signalFailure != 0) return;
             if (signal.Observe(segmentClock.Elapsed.TotalSeconds, segmentSamples, segmentPeak, format?.SampleRate ?? 16000) != InputSignalWatchdog.Decision.Fault) return;
-            signalFailure = 1; session = bindingGeneration;
+            signalFailure = 1; generation = bindingGeneration;
             // Marking the endpoint silent makes later device choices skip it; loopback endpoints
             // are never marked.
             if (!LoopbackTestMode && boundEndpointId is not null) knownSilentIds.Add(boundEndpointId);
@@ -243,32 +243,32 @@ public sealed partial class AudioCaptureService : IDisposable, IMMNotificationCl
             LastInputRecovery = recovery;
             Failure?.Invoke(new AudioFailure("no-signal", recovery?.Device is { } next ? $"Microphone has no signal; next attempt uses {next.Name}. Please say the sentence again" : "Microphone has no signal; choose another microphone and say the sentence again") { DiagnosticDetail = activeDeviceChoice?.Reason.ToString(), RecoveryDevice = recovery?.Device });
         }
-        finally { _ = StopBindingAsync(session, false); }
+        finally { _ = StopBindingAsync(generation, false); }
     }
     private void OnStopped(object? sender, StoppedEventArgs e)
     {
         if (e.Exception is null) return;
-        long session; WasapiCapture? source;
+        long generation; WasapiCapture? source;
         lock (audioLock)
         {
             if (!recording || stopping || sender is not WasapiCapture sourceCapture || sourceCapture != capture) return;
-            session = bindingGeneration; source = sourceCapture;
+            generation = bindingGeneration; source = sourceCapture;
         }
         _ = Task.Run(async () =>
         {
             // Checked again on the pool thread because the capture may have been replaced or
             // stopped between the callback and this task starting.
-            lock (audioLock) if (!recording || bindingGeneration != session || capture != source) return;
+            lock (audioLock) if (!recording || bindingGeneration != generation || capture != source) return;
             try { Failure?.Invoke(new AudioFailure("device-lost", e.Exception.Message) { DiagnosticDetail = e.Exception.ToString() }); }
-            finally { await RecoverAsync(session, source).ConfigureAwait(false); }
+            finally { await RecoverAsync(generation, source).ConfigureAwait(false); }
         });
     }
     private void RequestRecovery()
     {
-        long session;
+        long generation;
         WasapiCapture? source;
-        lock (audioLock) { if (!recording) return; session = bindingGeneration; source = capture; }
-        _ = Task.Run(() => RecoverAsync(session, source));
+        lock (audioLock) { if (!recording) return; generation = bindingGeneration; source = capture; }
+        _ = Task.Run(() => RecoverAsync(generation, source));
     }
     private async Task RecoverAsync(long expectedGeneration, WasapiCapture? expectedSource)
     {
