@@ -8,7 +8,7 @@ namespace FreeVoice.Platform;
 
 public sealed partial class AudioCaptureService : IDisposable, IMMNotificationClient
 {
-    private readonly MMDeviceEnumerator devices = new();
+    private readonly MMDeviceEnumerator notificationEnumerator = new();
     private readonly SemaphoreSlim lifecycle = new(1, 1);
     private readonly object audioLock = new();
     private readonly List<float> samples = [];
@@ -52,7 +52,7 @@ public sealed partial class AudioCaptureService : IDisposable, IMMNotificationCl
     public IReadOnlyList<AudioDevice> Devices => EnumerateDevices();
     public AudioCaptureService()
     {
-        devices.RegisterEndpointNotificationCallback(this);
+        notificationEnumerator.RegisterEndpointNotificationCallback(this);
     }
     public IReadOnlyList<AudioDevice> EnumerateDevices()
     {
@@ -383,8 +383,8 @@ public sealed partial class AudioCaptureService : IDisposable, IMMNotificationCl
         // because nobody receives them.
         Array.Clear(StopAsync().GetAwaiter().GetResult());
         ClearCapturedAudioAsync().GetAwaiter().GetResult();
-        devices.UnregisterEndpointNotificationCallback(this);
-        devices.Dispose();
+        notificationEnumerator.UnregisterEndpointNotificationCallback(this);
+        notificationEnumerator.Dispose();
     }
     private sealed class ArraySamples : ISampleProvider
     {
