@@ -48,11 +48,11 @@ public sealed class CapsuleWindow : Window
     /// Eleven bars must match the envelope's eleven channels; the two are indexed together in
     /// Animate.
     /// </summary>
-    private readonly Rectangle[] bars = new Rectangle[11];
+    private readonly Rectangle[] bars = new Rectangle[CompactCapsuleGeometry.BarCount];
     private readonly Button cancel, confirm;
     private readonly TextBlock status;
     private readonly DispatcherTimer timer;
-    private readonly WaveformEnvelope envelope = new(11);
+    private readonly WaveformEnvelope envelope = new(CompactCapsuleGeometry.BarCount);
     private readonly WaveformLevelSink levels = new();
     private long lastAnimationTimestamp = Stopwatch.GetTimestamp();
     /// <summary>
@@ -70,10 +70,10 @@ public sealed class CapsuleWindow : Window
         Background = Brushes.Transparent; ShowInTaskbar = false; ShowActivated = false;
         Topmost = true; Focusable = false; Width = 156; Height = 114;
         var itemHost = new Canvas();
-        surface = new Canvas { Width = 116, Height = 34 };
+        surface = new Canvas { Width = CompactCapsuleGeometry.Width, Height = CompactCapsuleGeometry.Height };
         Content = itemHost;
-        Canvas.SetLeft(surface, 20);
-        Canvas.SetTop(surface, 20);
+        Canvas.SetLeft(surface, CompactCapsuleGeometry.MarginX);
+        Canvas.SetTop(surface, CompactCapsuleGeometry.MarginTop);
         itemHost.Children.Add(surface);
         AutomationProperties.SetAutomationId(surface, "mac-capsule");
 
@@ -82,15 +82,15 @@ public sealed class CapsuleWindow : Window
         Shadow("shadow-near", 20, 0.15);
         var shell = new Border
         {
-            Width = 116, Height = 34, CornerRadius = new CornerRadius(17),
+            Width = CompactCapsuleGeometry.Width, Height = CompactCapsuleGeometry.Height, CornerRadius = new CornerRadius(CompactCapsuleGeometry.CornerRadius),
             Background = Brushes.Black, BorderBrush = new SolidColorBrush(Colors.White) { Opacity = 0.32 },
-            BorderThickness = new Thickness(1), IsHitTestVisible = false
+            BorderThickness = new Thickness(CompactCapsuleGeometry.StrokeWidth), IsHitTestVisible = false
         };
         AutomationProperties.SetAutomationId(shell, "shell");
         surface.Children.Add(shell);
         for (int i = 0; i < bars.Length; ++i)
         {
-            bars[i] = new Rectangle { Width = 2, Height = CompactCapsuleGeometry.BarHeight(i, 0), RadiusX = 1, RadiusY = 1,
+            bars[i] = new Rectangle { Width = CompactCapsuleGeometry.BarWidth, Height = CompactCapsuleGeometry.BarHeight(i, 0), RadiusX = 1, RadiusY = 1,
                 Fill = Brushes.White, IsHitTestVisible = false };
             AutomationProperties.SetAutomationId(bars[i], "bar-" + i);
             PlaceBar(i);
@@ -111,7 +111,7 @@ public sealed class CapsuleWindow : Window
     private void Shadow(string id, double blur, double opacity, double y = 0)
     {
         var b = new Border {
-            Width = 116, Height = 34, CornerRadius = new CornerRadius(17), Background = Brushes.Black,
+            Width = CompactCapsuleGeometry.Width, Height = CompactCapsuleGeometry.Height, CornerRadius = new CornerRadius(CompactCapsuleGeometry.CornerRadius), Background = Brushes.Black,
             IsHitTestVisible = false, Effect = new DropShadowEffect {
                 Color = Colors.Black, BlurRadius = blur, Opacity = opacity, ShadowDepth = y,
                 Direction = 270, RenderingBias = RenderingBias.Quality }
@@ -123,7 +123,7 @@ public sealed class CapsuleWindow : Window
     {
         // Buttons are not focusable so clicking cancel or finish leaves keyboard focus where it
         // was.
-        var b = new Button { Width = 24, Height = 24, Focusable = false, IsTabStop = false, Background = Brushes.Transparent, BorderThickness = new Thickness(0), Cursor = Cursors.Hand };
+        var b = new Button { Width = CompactCapsuleGeometry.ButtonSize, Height = CompactCapsuleGeometry.ButtonSize, Focusable = false, IsTabStop = false, Background = Brushes.Transparent, BorderThickness = new Thickness(0), Cursor = Cursors.Hand };
         AutomationProperties.SetAutomationId(b, finish ? "confirm" : "cancel"); AutomationProperties.SetName(b, finish ? "结束录音" : "取消录音");
         var tree = new FrameworkElementFactory(typeof(Grid));
         var disc = new FrameworkElementFactory(typeof(Ellipse));
@@ -150,7 +150,7 @@ public sealed class CapsuleWindow : Window
         // dimmed.
         b.LostMouseCapture += (_, _) => b.Opacity = 1;
         b.Click += (_, _) => action();
-        Canvas.SetLeft(b, finish ? 87 : 5); Canvas.SetTop(b, 5); surface.Children.Add(b);
+        Canvas.SetLeft(b, finish ? CompactCapsuleGeometry.ConfirmX : CompactCapsuleGeometry.CancelX); Canvas.SetTop(b, CompactCapsuleGeometry.ButtonY); surface.Children.Add(b);
         return b;
     }
 
@@ -223,7 +223,7 @@ public sealed class CapsuleWindow : Window
     {
         Canvas.SetLeft(bars[index], CompactCapsuleGeometry.BarCenterX(index) - 1);
         // Bars are centered vertically in the 34-high surface; a 6-high bar gets top 14.
-        Canvas.SetTop(bars[index], (34 - bars[index].Height) / 2);
+        Canvas.SetTop(bars[index], (CompactCapsuleGeometry.Height - bars[index].Height) / 2);
     }
 
     private void Animate()
