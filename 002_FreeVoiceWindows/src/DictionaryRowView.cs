@@ -45,11 +45,11 @@ public sealed class FigmaText : FrameworkElement
             // this whole element to the row; a StackPanel would squeeze its children.
             var all = new FormattedText(Text, System.Globalization.CultureInfo.GetCultureInfo("zh-CN"), FlowDirection.LeftToRight, typeface, FontSize, Foreground, dpi)
             { MaxTextWidth = Math.Max(1, ActualWidth), MaxLineCount = 1, Trimming = TextTrimming.CharacterEllipsis, TextAlignment = Alignment };
-            var slotheight = LineHeight > 0 ? LineHeight : ActualHeight;
+            var slotHeight = LineHeight > 0 ? LineHeight : ActualHeight;
             // Same optical offset as the multi-line path, so single-line cells line up with the
             // other text.
             var singleCorrection = Family == "Noto Sans SC" && LineHeight > 0 ? (FontSize >= 18 ? -FontSize / 24 : FontSize == 13 ? -0.7 : 0) : 0;
-            drawingContext.DrawText(all, new Point(0, (slotheight - all.Height) / 2 + singleCorrection)); return;
+            drawingContext.DrawText(all, new Point(0, (slotHeight - all.Height) / 2 + singleCorrection)); return;
         }
         if (WrapToBounds)
         {
