@@ -123,7 +123,7 @@ public sealed class DictionaryRowView
         var sourceText = DesignSurface.TextFrom(layout.Source, source);
         sourceText.SingleLineEllipsis = true; sourceText.ToolTip = source;
         Add(sourceText, layout.Source.X - layout.X, layout.Source.Y - layout.Y, layout.SourceMaximumWidth, layout.Source.H, rowId + "-source", source, layout.Source.Id, index);
-        var toggle = new CheckBox { Template = SwitchTemplate(), IsChecked = enabled, IsEnabled = editable, HorizontalContentAlignment = HorizontalAlignment.Stretch };
+        var toggle = new CheckBox { Template = ControlStyles.SwitchTemplate(), IsChecked = enabled, IsEnabled = editable, HorizontalContentAlignment = HorizontalAlignment.Stretch };
         Toggle = toggle;
         Add(Toggle, layout.Enabled.X - layout.X, layout.Enabled.Y - layout.Y, layout.Enabled.W, layout.Enabled.H, rowId + "-toggle", "启用词语", layout.Enabled.Id, index);
         var dots = new SoundfieldView(System.IO.Path.Combine(AppContext.BaseDirectory, "Assets", "dictionary-imgDots.svg"), 0, 0, true) { Width = layout.More.W, Height = layout.More.H };
@@ -148,16 +148,6 @@ public sealed class DictionaryRowView
     }
     static ControlTemplate ContentButtonTemplate() => (ControlTemplate)System.Windows.Markup.XamlReader.Parse(
         "<ControlTemplate xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\" TargetType=\"Button\"><Border Background=\"{TemplateBinding Background}\"><ContentPresenter HorizontalAlignment=\"Stretch\" VerticalAlignment=\"Stretch\"/></Border></ControlTemplate>");
-    /// <summary>
-    /// A custom template draws the check box as a 36x22 pill switch; checked moves the thumb to the
-    /// right and fills the track with the accent color.
-    /// </summary>
-    static ControlTemplate SwitchTemplate() => (ControlTemplate)System.Windows.Markup.XamlReader.Parse("""
-        <ControlTemplate xmlns="http://schemas.microsoft.com/winfx/2006/xaml/presentation" xmlns:x="http://schemas.microsoft.com/winfx/2006/xaml" TargetType="CheckBox">
-         <Grid Width="36" Height="22"><Border x:Name="Track" Background="#DFE4EF" CornerRadius="11"/><Ellipse x:Name="Thumb" Width="16" Height="16" Fill="White" HorizontalAlignment="Left" Margin="3,0,0,0"/></Grid>
-         <ControlTemplate.Triggers><Trigger Property="IsChecked" Value="True"><Setter TargetName="Track" Property="Background" Value="#3659F5"/><Setter TargetName="Thumb" Property="HorizontalAlignment" Value="Right"/><Setter TargetName="Thumb" Property="Margin" Value="0,0,3,0"/></Trigger></ControlTemplate.Triggers>
-        </ControlTemplate>
-        """);
 
     public Canvas Root { get; }
     // Domain decisions and service calls stay with the owning composition layer. The row view
