@@ -112,8 +112,8 @@ public sealed class DictionaryRowView
     {
         // Runtime row ids carry the stable canonical id, not a reusable table position.
         var rowId = "dictionary-row-" + entryId.ToString("N");
-        var root = new Canvas { Width = layout.Width, Height = layout.RowHeight, Background = Brushes.Transparent, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top };
-        Root = root; Identify(Root, rowId, "词语行", null, index);
+        Root = new Canvas { Width = layout.Width, Height = layout.RowHeight, Background = Brushes.Transparent, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top };
+        Identify(Root, rowId, "词语行", null, index);
         // Word styling follows the design row at the same index, clamped by WordStyle.
         var wordText = DesignSurface.TextFrom(layout.WordStyle(index), word);
         wordText.SingleLineEllipsis = true; wordText.ToolTip = word;
@@ -123,12 +123,10 @@ public sealed class DictionaryRowView
         var sourceText = DesignSurface.TextFrom(layout.Source, source);
         sourceText.SingleLineEllipsis = true; sourceText.ToolTip = source;
         Add(sourceText, layout.Source.X - layout.X, layout.Source.Y - layout.Y, layout.SourceMaximumWidth, layout.Source.H, rowId + "-source", source, layout.Source.Id, index);
-        var toggle = new CheckBox { Template = ControlStyles.SwitchTemplate(), IsChecked = enabled, IsEnabled = editable, HorizontalContentAlignment = HorizontalAlignment.Stretch };
-        Toggle = toggle;
+        Toggle = new CheckBox { Template = ControlStyles.SwitchTemplate(), IsChecked = enabled, IsEnabled = editable, HorizontalContentAlignment = HorizontalAlignment.Stretch };
         Add(Toggle, layout.Enabled.X - layout.X, layout.Enabled.Y - layout.Y, layout.Enabled.W, layout.Enabled.H, rowId + "-toggle", "启用词语", layout.Enabled.Id, index);
         var dots = new SoundfieldView(System.IO.Path.Combine(AppContext.BaseDirectory, "Assets", "dictionary-imgDots.svg"), 0, 0, true) { Width = layout.More.W, Height = layout.More.H };
-        var more = new Button { Content = dots, Template = ContentButtonTemplate(), Background = Brushes.Transparent, BorderThickness = new(0), Padding = new(0), HorizontalContentAlignment = HorizontalAlignment.Stretch, VerticalContentAlignment = VerticalAlignment.Stretch };
-        More = more;
+        More = new Button { Content = dots, Template = ContentButtonTemplate(), Background = Brushes.Transparent, BorderThickness = new(0), Padding = new(0), HorizontalContentAlignment = HorizontalAlignment.Stretch, VerticalContentAlignment = VerticalAlignment.Stretch };
         Add(More, layout.More.X - layout.X, layout.More.Y - layout.Y, layout.More.W, layout.More.H, rowId + "-more", "⋯", layout.More.Id, index);
         // The last row draws no divider, so the list has no rule under its final entry. The color
         // comes from the divider's first fill, which must exist.
