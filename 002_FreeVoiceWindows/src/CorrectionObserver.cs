@@ -6,13 +6,12 @@ using UIA = Interop.UIAutomationClient;
 
 namespace FreeVoice.Windows;
 
-/// <summary>Watches only runtime-owned text after delivery.</summary>
+/// <summary>
+/// Watches only runtime-owned text after delivery. Every UI Automation call runs on this
+/// observer's own MTA worker thread. Public methods only queue work onto that thread.
+/// </summary>
 public sealed class CorrectionObserver : IDisposable
 {
-    /// <summary>
-    /// Every UI Automation call runs on this observer's own MTA worker thread. Public methods only
-    /// queue work onto that thread.
-    /// </summary>
     private const int TextPatternId = 10014;
     private const int TextChangedId = 20015;
     private const UIA.TextPatternRangeEndpoint Start = UIA.TextPatternRangeEndpoint.TextPatternRangeEndpoint_Start;
