@@ -3,11 +3,11 @@ namespace FreeVoice.Windows;
 /// <summary>Shared pixel geometry for the minimalist flat capsule overlay.</summary>
 public static class CompactCapsuleGeometry
 {
+    public const double Width = 116;
+    public const double Height = 34;
     /// <summary>
     /// The capsule is a fully rounded pill: CornerRadius is half of Height.
     /// </summary>
-    public const double Width = 116;
-    public const double Height = 34;
     public const double CornerRadius = 17;
     public const double StrokeWidth = 1;
     public const double ButtonSize = 24;
