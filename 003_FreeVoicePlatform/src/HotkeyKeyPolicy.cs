@@ -16,9 +16,9 @@ public static class HotkeyKeyPolicy
     /// </summary>
     public static uint PhysicalKey(uint virtualKey, uint scanCode, uint flags) => virtualKey switch
     {
-        0x10 => scanCode == 0x36 ? RightShift : LeftShift,
-        0x11 => (flags & 1) != 0 ? RightControl : LeftControl,
-        0x12 => (flags & 1) != 0 ? RightAlt : LeftAlt,
+        Native.CSharpWin32.VkShift => scanCode == 0x36 ? RightShift : LeftShift,
+        Native.CSharpWin32.VkControl => (flags & 1) != 0 ? RightControl : LeftControl,
+        Native.CSharpWin32.VkMenu => (flags & 1) != 0 ? RightAlt : LeftAlt,
         _ => virtualKey
     };
 
@@ -35,7 +35,7 @@ public static class HotkeyKeyPolicy
         if (IsSingleModifier(chord)) return null;
         if ((chord.Modifiers & ~ModifierBits) != 0) return "快捷键含有无法识别的修饰键。";
         if (chord.VirtualKey is <= 0x06 or >= 0xFF) return "请在修饰键之外再按一个普通键。";
-        if (chord.VirtualKey is 0x10 or 0x11 or 0x12 or 0x5B or 0x5C || chord.VirtualKey is >= LeftShift and <= RightAlt)
+        if (chord.VirtualKey is Native.CSharpWin32.VkShift or Native.CSharpWin32.VkControl or Native.CSharpWin32.VkMenu or Native.CSharpWin32.VkLwin or Native.CSharpWin32.VkRwin || chord.VirtualKey is >= LeftShift and <= RightAlt)
             return chord.Modifiers == 0 ? "只有左/右 Ctrl、Alt、Shift 可以单独使用。" : "修饰键不能作为快捷键的主键。";
         if ((chord.Modifiers & (Native.MOD_ALT | Native.MOD_CONTROL | Native.MOD_WIN)) == 0) return "普通键需要与 Ctrl、Alt 或 Win 组合使用。";
         return null;

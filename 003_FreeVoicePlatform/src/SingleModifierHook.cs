@@ -66,7 +66,7 @@ sealed class SingleModifierHook : ISingleModifierBinding
         foreach (uint candidate in new uint[] { 0x01, 0x02, 0x04, 0x05, 0x06 })
             if (Down(candidate)) return true;
         for (uint candidate = 0x08; candidate < 0xFF; candidate++)
-            if (candidate != key && candidate is not (0x10 or 0x11 or 0x12) && Down(candidate)) return true;
+            if (candidate != key && candidate is not (Native.CSharpWin32.VkShift or Native.CSharpWin32.VkControl or Native.CSharpWin32.VkMenu) && Down(candidate)) return true;
         return false;
     }
 
